@@ -1,3 +1,4 @@
+using System.IO;
 using CmlLib.Core.Auth;
 using System.Text.Json;
 using System.Text.RegularExpressions;
