@@ -4,16 +4,20 @@ using CmlLib.Core;
 
 namespace CmlLib.Core.ModLoaders.FabricMC
 {
-    public sealed class FabricInstaller(HttpClient httpClient)
+    public sealed class FabricInstaller
     {
+        public FabricInstaller(HttpClient httpClient) { }
+
         public Task<string> Install(string gameVersion, MinecraftPath path) => path.WriteLoaderProfileAsync($"fabric-loader-{gameVersion}", gameVersion);
     }
 }
 
 namespace CmlLib.Core.ModLoaders.QuiltMC
 {
-    public sealed class QuiltInstaller(HttpClient httpClient)
+    public sealed class QuiltInstaller
     {
+        public QuiltInstaller(HttpClient httpClient) { }
+
         public Task<string> Install(string gameVersion, MinecraftPath path) => path.WriteLoaderProfileAsync($"quilt-loader-{gameVersion}", gameVersion);
     }
 }
