@@ -13,8 +13,9 @@ internal static class TestHome
     internal static void Init()
     {
         Environment.SetEnvironmentVariable("HOME", Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
+        // GetFolderPath gives "" for a folder that does not exist, as it would not on a real machine.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, ".config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, ".local", "share")).FullName);
     }
 
     public static string NewFolder() => Directory.CreateTempSubdirectory("alvalia-").FullName;
