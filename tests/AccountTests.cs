@@ -47,7 +47,7 @@ public sealed class AccountTests
 
         accounts.SaveAccount(new SavedAccount("a", "Alex", "offline", IsActive: true));
         accounts.SaveAccount(new SavedAccount("b", "Steve", "microsoft", "uuid", "token"));
-        // Nothing else is flagged active when the saved account is not.
+        // Saving an account that is not flagged active leaves the active one as it is.
         Assert.Equal("a", accounts.GetActiveAccount()!.Id);
 
         accounts.SetActiveAccount("B");
