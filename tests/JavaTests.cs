@@ -4,7 +4,8 @@ namespace AlvaLia.Tests;
 
 public sealed class JavaTests
 {
-    [Theory]
+    // The fake runtime is a shell script.
+    [Theory, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     [InlineData("1.8.0_392", 8)]
     [InlineData("17.0.9", 17)]
     public void JavaHomeIsListedAfterTheAutoEntryWithItsProbedVersion(string banner, int major)
