@@ -69,7 +69,9 @@ public partial class MainWindow : Window
 
     private async void Snapshots_Click(object sender, RoutedEventArgs e) => await RunAsync(LoadVersionsAsync);
 
-    private string ChosenLoader => ((ComboBoxItem)LoaderBox.SelectedItem).Content.ToString()!;
+    private static string Chosen(ComboBox box) => ((ComboBoxItem)box.SelectedItem).Content.ToString()!;
+
+    private string ChosenVersion => VersionBox.SelectedItem as string ?? throw new InvalidOperationException("Выберите версию игры.");
 
     /// <summary>
     /// A selected instance gives its version, loader and folder; otherwise the game tab's choices
@@ -82,8 +84,7 @@ public partial class MainWindow : Window
             var loader = LoaderNames.FirstOrDefault(x => x.Equals(instance.Loader, StringComparison.OrdinalIgnoreCase)) ?? instance.Loader;
             return (instance.Version, loader, instance.FolderPath);
         }
-        var version = VersionBox.SelectedItem as string ?? throw new InvalidOperationException("Выберите версию игры.");
-        return (version, ChosenLoader, null);
+        return (ChosenVersion, Chosen(LoaderBox), null);
     }
 
     private void RefreshInstances() => InstancesList.ItemsSource = _minecraft.Instances.GetInstances();
@@ -109,7 +110,7 @@ public partial class MainWindow : Window
         {
             var authlibInjectorPath = ElyByBox.IsChecked == true ? await _authlib.EnsureInstalledAsync() : null;
             await _minecraft.LaunchAsync(version, loader, session, (int)RamSlider.Value, DedupBox.IsChecked == true,
-                authlibInjectorPath, folder, ((ComboBoxItem)LanguageBox.SelectedItem).Content.ToString(),
+                authlibInjectorPath, folder, Chosen(LanguageBox),
                 string.IsNullOrEmpty(javaPath) ? null : javaPath,
                 // The exit callback comes off the UI thread.
                 code => Dispatcher.Invoke(() =>
@@ -129,8 +130,7 @@ public partial class MainWindow : Window
 
     private async void CreateInstance_Click(object sender, RoutedEventArgs e) => await RunAsync(() =>
     {
-        var version = VersionBox.SelectedItem as string ?? throw new InvalidOperationException("Выберите версию игры.");
-        _minecraft.Instances.CreateInstance(InstanceNameBox.Text, version, ChosenLoader);
+        _minecraft.Instances.CreateInstance(InstanceNameBox.Text, ChosenVersion, Chosen(LoaderBox));
         RefreshInstances();
         return Task.CompletedTask;
     });
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
     private async void SearchMods_Click(object sender, RoutedEventArgs e) => await RunAsync(async () =>
     {
         var (version, loader, _) = Target();
-        var projects = await _modrinth.SearchAsync(ModQueryBox.Text, ((ComboBoxItem)ModTypeBox.SelectedItem).Content.ToString()!, loader, version);
+        var projects = await _modrinth.SearchAsync(ModQueryBox.Text, Chosen(ModTypeBox), loader, version);
         ModsList.ItemsSource = projects.Select(p => new UnifiedModItem(p.ProjectId, p.Slug, p.Title, p.Description, p.Downloads, p.ProjectType, "Modrinth", "#1BD96A", p)).ToArray();
     });
 

@@ -31,6 +31,7 @@ var app = builder.Build();
 var catalog = JsonSerializer.Deserialize<Catalog>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "catalog.json")),
     new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower })!;
 var clientJar = File.ReadAllBytes(Path.Combine(jars, "client.jar"));
+var clientSha1 = Hex(SHA1.HashData(clientJar));
 var mojang = app.MapGroup("").RequireHost("launchermeta.mojang.com");
 mojang.MapGet("/mc/game/version_manifest_v2.json", () => new
 {
@@ -40,7 +41,7 @@ mojang.MapGet("/v1/packages/{id}.json", (string id) => catalog.Versions.FirstOrD
     ? Results.Json(new
     {
         id, type = version.Type, mainClass = "StubGame",
-        downloads = new { client = new { url = $"https://launchermeta.mojang.com/v1/objects/{id}/client.jar", sha1 = Hex(SHA1.HashData(clientJar)), size = clientJar.Length } }
+        downloads = new { client = new { url = $"https://launchermeta.mojang.com/v1/objects/{id}/client.jar", sha1 = clientSha1, size = clientJar.Length } }
     })
     : Results.NotFound());
 mojang.MapGet("/v1/objects/{id}/client.jar", () => Results.Bytes(clientJar, "application/java-archive"));
