@@ -32,7 +32,12 @@ public partial class MainWindow : Window
     private async void Window_Loaded(object sender, RoutedEventArgs e)
     {
         RefreshInstances();
-        RefreshAccounts();
+        // A read error of the accounts file is shown, and the rest still loads.
+        await RunAsync(() =>
+        {
+            RefreshAccounts();
+            return Task.CompletedTask;
+        });
         await RunAsync(async () =>
         {
             OfflineNameBox.Text = (await _offlineProfiles.LoadAsync())?.Username ?? "";
@@ -173,19 +178,21 @@ public partial class MainWindow : Window
         RefreshAccounts();
     });
 
-    private void SetActiveAccount_Click(object sender, RoutedEventArgs e)
+    private async void SetActiveAccount_Click(object sender, RoutedEventArgs e) => await RunAsync(() =>
     {
-        if (AccountsList.SelectedItem is not SavedAccount account) return;
+        if (AccountsList.SelectedItem is not SavedAccount account) return Task.CompletedTask;
         _accounts.SetActiveAccount(account.Id);
         RefreshAccounts();
-    }
+        return Task.CompletedTask;
+    });
 
-    private void RemoveAccount_Click(object sender, RoutedEventArgs e)
+    private async void RemoveAccount_Click(object sender, RoutedEventArgs e) => await RunAsync(() =>
     {
-        if (AccountsList.SelectedItem is not SavedAccount account) return;
+        if (AccountsList.SelectedItem is not SavedAccount account) return Task.CompletedTask;
         _accounts.RemoveAccount(account.Id);
         RefreshAccounts();
-    }
+        return Task.CompletedTask;
+    });
 
     private async void SearchMods_Click(object sender, RoutedEventArgs e) => await RunAsync(async () =>
     {

@@ -31,5 +31,5 @@ done
 curl -s -o /dev/null --retry 20 --retry-connrefused --retry-delay 1 "http://127.0.0.1:$CLOUD_PORT/"
 
 export HTTPS_PROXY="http://127.0.0.1:$RELAY_PORT" SSL_CERT_FILE="$state/ca.pem" NO_PROXY="127.0.0.1,localhost"
-export SOLROMEX_API_URL="http://127.0.0.1:$CLOUD_PORT"
+export SOLROMEX_API_URL="http://127.0.0.1:$CLOUD_PORT/api"
 "$@"

@@ -37,6 +37,7 @@ public sealed class InstanceTests
         Directory.CreateDirectory(Path.Combine(root, "1.21.1-fabric", "mods"));
         File.WriteAllBytes(Path.Combine(root, "1.21.1-fabric", "mods", "a.jar"), [1]);
         Directory.CreateDirectory(Path.Combine(root, "plain"));
+        Directory.CreateDirectory(Path.Combine(root, "1.21.1-"));
 
         var instances = new InstanceManager(root).GetInstances().ToDictionary(x => x.Id);
 
@@ -44,6 +45,8 @@ public sealed class InstanceTests
         Assert.Equal(("1.21.1 (Fabric)", "1.21.1", "fabric", 1, true), (fabric.Name, fabric.Version, fabric.Loader, fabric.ModsCount, fabric.IsInstalled));
         var plain = instances["plain"];
         Assert.Equal(("plain", "vanilla", false), (plain.Version, plain.Loader, plain.IsInstalled));
+        // A name ending with the dash has no loader part and is read as a plain folder.
+        Assert.Equal("vanilla", instances["1.21.1-"].Loader);
     }
 
     [Fact]

@@ -15,10 +15,10 @@ public sealed class AccountManager
     public List<SavedAccount> GetAccounts()
     {
         if (!File.Exists(_filePath)) return [];
-        // A missing, unreadable or malformed file gives an empty list, so the next save overwrites
-        // it.
+        // A missing or malformed file gives an empty list, so the next save overwrites it; a read
+        // error is thrown, so the saved accounts are not overwritten.
         try { return JsonSerializer.Deserialize<List<SavedAccount>>(File.ReadAllText(_filePath)) ?? []; }
-        catch { return []; }
+        catch (JsonException) { return []; }
     }
 
     public void SaveAccount(SavedAccount account)

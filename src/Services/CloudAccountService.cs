@@ -16,10 +16,10 @@ public sealed class CloudAccountService
     public string? Username { get; private set; }
 
     public Task<string> LoginAsync(string baseUrl, string email, string password, CancellationToken cancellationToken = default) =>
-        AuthenticateAsync(baseUrl, "/v1/auth/login", new { email, password }, cancellationToken);
+        AuthenticateAsync(baseUrl, "v1/auth/login", new { email, password }, cancellationToken);
 
     public Task<string> RegisterAsync(string baseUrl, string email, string username, string password, CancellationToken cancellationToken = default) =>
-        AuthenticateAsync(baseUrl, "/v1/auth/register", new { email, username, password }, cancellationToken);
+        AuthenticateAsync(baseUrl, "v1/auth/register", new { email, username, password }, cancellationToken);
 
     private async Task<string> AuthenticateAsync<T>(string baseUrl, string path, T payload, CancellationToken cancellationToken)
     {
@@ -50,7 +50,7 @@ public sealed class CloudAccountService
         // Rewinds after reading the signature so the upload sends the whole file from the start.
         input.Position = 0;
         using var content = new StreamContent(input); content.Headers.ContentType = new MediaTypeHeaderValue("image/png");
-        using var request = new HttpRequestMessage(HttpMethod.Put, new Uri(NormalizeBaseUrl(baseUrl), "/v1/cosmetics/" + kind)) { Content = content };
+        using var request = new HttpRequestMessage(HttpMethod.Put, new Uri(NormalizeBaseUrl(baseUrl), "v1/cosmetics/" + kind)) { Content = content };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
         using var response = await Client.SendAsync(request, cancellationToken);
         if (!response.IsSuccessStatusCode) { var body = await response.Content.ReadAsStringAsync(cancellationToken); throw new InvalidOperationException($"Не удалось загрузить косметику (HTTP {(int)response.StatusCode}): {body}"); }
@@ -59,7 +59,7 @@ public sealed class CloudAccountService
     public async Task LogoutAsync(string baseUrl, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(AccessToken)) return;
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(NormalizeBaseUrl(baseUrl), "/v1/auth/logout")); request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(NormalizeBaseUrl(baseUrl), "v1/auth/logout")); request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
         // The local token is cleared only when the server confirms logout; on failure it stays
         // set.
         using var response = await Client.SendAsync(request, cancellationToken); response.EnsureSuccessStatusCode(); AccessToken = null; Username = null;

@@ -52,7 +52,7 @@ public sealed class InstanceManager
             string name = folderName;
             string version = "Unknown";
             string loader = "vanilla";
-            DateTime lastPlayed = Directory.GetLastWriteTime(dir);
+            DateTime lastPlayed = Directory.GetLastWriteTimeUtc(dir);
 
             if (File.Exists(metaPath))
             {
@@ -79,7 +79,7 @@ public sealed class InstanceManager
             {
                 // Fallback parser for standard folders (e.g. "1.21.1-fabric")
                 var parts = folderName.Split('-', 2);
-                if (parts.Length == 2)
+                if (parts.Length == 2 && parts[1].Length > 0)
                 {
                     version = parts[0];
                     loader = parts[1];
@@ -115,8 +115,7 @@ public sealed class InstanceManager
                 lastPlayed));
         }
 
-        // Newest first; LastPlayed comes from metadata (UTC) or from the folder's local write
-        // time, so mixed instances compare across those two clocks.
+        // Newest first; LastPlayed comes from metadata or from the folder's write time, both UTC.
         return list.OrderByDescending(x => x.LastPlayed).ToArray();
     }
 

@@ -21,7 +21,7 @@ public sealed class ModrinthService
         // Each inner array is an OR group and the groups are combined with AND, so every added
         // facet narrows the search.
         var facets = new List<string[]> { new[] { "project_type:" + projectType } };
-        if (projectType == "mod" && loader is not "Any" and not "vanilla") facets.Add(new[] { "categories:" + loader.ToLowerInvariant() });
+        if (projectType == "mod" && loader is not "Any" and not "vanilla" and not "Vanilla") facets.Add(new[] { "categories:" + loader.ToLowerInvariant() });
         if (!string.IsNullOrWhiteSpace(gameVersion)) facets.Add(new[] { "versions:" + gameVersion });
         // The facets JSON, e.g. [["project_type:mod"],["categories:fabric"]], is escaped as one
         // query value.
@@ -175,7 +175,7 @@ public sealed class ModrinthService
                 // the project key for the visited set and the dependency list.
                 var next = !string.IsNullOrWhiteSpace(depProject) ? depProject : depVersion;
                 if (string.IsNullOrWhiteSpace(next)) continue;
-                dependencies.Add(next);
+                if (!installed.Contains(next)) dependencies.Add(next);
                 // Passing the dependency's version id makes GetVersionsAsync fetch that exact
                 // version, which is why compatibility is rechecked above when exactVersionId is
                 // set.

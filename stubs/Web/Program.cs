@@ -100,21 +100,22 @@ app.MapGet("/repos/yushijinhun/authlib-injector/releases/latest", () => new
 }).RequireHost("api.github.com");
 app.MapGet("/yushijinhun/authlib-injector/releases/download/{tag}/{file}", () => Results.Bytes(agentJar, "application/java-archive")).RequireHost("github.com");
 
-// SolroMex cloud API: accounts by email, bearer tokens and uploaded cosmetics.
+// SolroMex cloud API under a sub-path: accounts by email, bearer tokens and uploaded cosmetics.
+var cloud = app.MapGroup("/api");
 var accounts = new ConcurrentDictionary<string, Credentials>(StringComparer.OrdinalIgnoreCase);
 var tokens = new ConcurrentDictionary<string, string>();
 var cosmetics = new ConcurrentDictionary<string, byte[]>();
-app.MapPost("/v1/auth/register", (Credentials body) =>
+cloud.MapPost("/v1/auth/register", (Credentials body) =>
 {
     if (string.IsNullOrWhiteSpace(body.Email) || string.IsNullOrWhiteSpace(body.Username) || string.IsNullOrWhiteSpace(body.Password))
         return Error(400, "Укажите email, ник и пароль.");
     return accounts.TryAdd(body.Email, body) ? SignIn(body.Email) : Error(409, "Этот email уже зарегистрирован.");
 });
-app.MapPost("/v1/auth/login", (Credentials body) =>
+cloud.MapPost("/v1/auth/login", (Credentials body) =>
     accounts.TryGetValue(body.Email ?? "", out var account) && account.Password == body.Password ? SignIn(account.Email!) : Error(401, "Неверный email или пароль."));
-app.MapPost("/v1/auth/logout", (HttpRequest request) =>
+cloud.MapPost("/v1/auth/logout", (HttpRequest request) =>
     tokens.TryRemove(BearerToken(request), out _) ? Results.NoContent() : Error(401, "Нужен действующий токен."));
-app.MapPut("/v1/cosmetics/{kind}", async (string kind, HttpRequest request) =>
+cloud.MapPut("/v1/cosmetics/{kind}", async (string kind, HttpRequest request) =>
 {
     if (kind is not ("skin" or "cape")) return Results.NotFound();
     if (!tokens.TryGetValue(BearerToken(request), out var email)) return Error(401, "Нужен действующий токен.");
