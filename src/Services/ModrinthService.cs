@@ -122,7 +122,7 @@ public sealed class ModrinthService
                         await using (var dst = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
                         {
                             var buffer = new byte[81920]; long total = 0; int read;
-                            while ((read = await src.ReadAsync(buffer.AsMemory(0, 81920), ct)) > 0)
+                            while ((read = await src.ReadAsync(buffer.AsMemory(), ct)) > 0)
                             {
                                 total += read; if (total > MaxDownloadBytes) throw new InvalidOperationException("Файл превышает лимит 512 МБ.");
                                 await dst.WriteAsync(buffer.AsMemory(0, read), ct);
@@ -210,7 +210,7 @@ public sealed class ModrinthService
             await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
             {
                 var buffer = new byte[81920]; long total = 0; int read;
-                while ((read = await source.ReadAsync(buffer.AsMemory(0, 81920), ct)) > 0)
+                while ((read = await source.ReadAsync(buffer.AsMemory(), ct)) > 0)
                 {
                     total += read; if (total > MaxDownloadBytes) throw new InvalidOperationException("Файл превышает лимит 512 МБ.");
                     await output.WriteAsync(buffer.AsMemory(0, read), ct);
@@ -220,9 +220,7 @@ public sealed class ModrinthService
             if (file.TryGetProperty("hashes", out var hashes) && hashes.TryGetProperty("sha512", out var expected))
             {
                 await using var input = File.OpenRead(temp);
-                // FromHexString accepts either case, so lowering here has no effect on the
-                // comparison.
-                var actual = Convert.ToHexString(await System.Security.Cryptography.SHA512.HashDataAsync(input, ct)).ToLowerInvariant();
+                var actual = Convert.ToHexString(await System.Security.Cryptography.SHA512.HashDataAsync(input, ct));
                 if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(Convert.FromHexString(actual), Convert.FromHexString(expected.GetString() ?? ""))) throw new InvalidDataException("Хэш скачанного файла не совпал с Modrinth.");
             }
             var finalPath = Path.Combine(target, name);
