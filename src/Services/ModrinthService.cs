@@ -220,8 +220,8 @@ public sealed class ModrinthService
             if (file.TryGetProperty("hashes", out var hashes) && hashes.TryGetProperty("sha512", out var expected))
             {
                 await using var input = File.OpenRead(temp);
-                var actual = Convert.ToHexString(await System.Security.Cryptography.SHA512.HashDataAsync(input, ct));
-                if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(Convert.FromHexString(actual), Convert.FromHexString(expected.GetString() ?? ""))) throw new InvalidDataException("Хэш скачанного файла не совпал с Modrinth.");
+                var actual = await System.Security.Cryptography.SHA512.HashDataAsync(input, ct);
+                if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(actual, Convert.FromHexString(expected.GetString() ?? ""))) throw new InvalidDataException("Хэш скачанного файла не совпал с Modrinth.");
             }
             var finalPath = Path.Combine(target, name);
             File.Move(temp, finalPath, overwrite: true);
